@@ -1,0 +1,10 @@
+using System.Drawing;
+using BasicListManagementLibrary;
+
+namespace SharePointLibrary
+{
+    public class ConfigurationSettings
+    {       
+        public static Icon Icon;
+    }
+}
