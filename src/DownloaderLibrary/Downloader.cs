@@ -112,7 +112,6 @@ namespace DownloaderLibrary
             }
 
             this.ErrorMessage = string.Empty;
-            this.cancelled = false;
             this.worker = new Thread(delegate() { this.Transfer(uri, method, fileName, data); });
             this.worker.IsBackground = true;
             this.worker.Start();
