@@ -34,6 +34,7 @@ namespace SharePointLibrary.Tests
             ConfigurationSettings.Icon = SystemIcons.Application;
             List<string> seen = new List<string>();
             int step = 0;
+            int ticks = 0;
             Timer timer = new Timer();
             timer.Interval = 200;
             timer.Tick += delegate(object sender, System.EventArgs e)
@@ -88,6 +89,14 @@ namespace SharePointLibrary.Tests
 
                     Click(forms[0], "Close");
                     step = 5;
+                }
+                else if (++ticks > 100)
+                {
+                    // stuck: close everything so that the test fails instead of hanging
+                    for (int i = forms.Count - 1; i >= 0; i--)
+                    {
+                        forms[i].Close();
+                    }
                 }
             };
             timer.Start();
