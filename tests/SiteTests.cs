@@ -18,7 +18,7 @@ namespace SharePointLibrary.Tests
                 SharePointResource plans = stub.Find("Plans");
                 SharePointResource report = stub.Find("report.txt");
 
-                Assert.Equal(new SharePointResource[] { stub.Site.Root }, stub.Organizer.Roots.ToArray());
+                Assert.Same(stub.Site.Root, Assert.Single(stub.Organizer.Roots));
                 Assert.Equal(5, stub.Organizer.Resources.Count);
                 Assert.Equal(SharePointResource.ResourceType.DOCUMENT_LIBRARY, library.TypeOfResource);
                 Assert.Same(stub.Site.Root, library.Parent);

@@ -57,11 +57,11 @@ namespace SharePointLibrary.Tests
                 args.SourceFileName = stub.ServerPath("new.txt");
                 args.SilentMode = true;
                 File.WriteAllText(args.SourceFileName, "new plans");
-                int tempFiles = Directory.GetFiles(Path.GetTempPath()).Length;
+                int tempFiles = Directory.GetFiles(Path.GetTempPath(), "tmp*.tmp").Length;
 
                 Assert.True(report.Upload(args).Result);
                 Assert.Equal("new plans", File.ReadAllText(stub.ServerPath("Shared Documents/Plans/report.txt")));
-                Assert.Equal(tempFiles, Directory.GetFiles(Path.GetTempPath()).Length);
+                Assert.Equal(tempFiles, Directory.GetFiles(Path.GetTempPath(), "tmp*.tmp").Length);
 
                 SharePointResource folder = new SharePointResource(stub.Site);
                 folder.TypeOfResource = SharePointResource.ResourceType.FOLDER;
