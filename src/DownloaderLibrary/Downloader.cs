@@ -177,7 +177,7 @@ namespace DownloaderLibrary
                     }
                 }
 
-                success = !this.cancelled;
+                success = true;
             }
             catch (Exception e)
             {
