@@ -25,6 +25,7 @@ namespace DownloaderLibrary
         public string ErrorMessage = string.Empty;
 
         private const int BlockSize = 65536;
+        private const string CancelledMessage = "The transfer was cancelled.";
 
         private IWebProxy proxy;
         private string url;
@@ -147,7 +148,7 @@ namespace DownloaderLibrary
 
                 if (this.cancelled)
                 {
-                    throw new WebException("The transfer was cancelled.");
+                    throw new WebException(CancelledMessage);
                 }
 
                 if (!download)
@@ -187,7 +188,7 @@ namespace DownloaderLibrary
             if (this.cancelled)
             {
                 success = false;
-                this.ErrorMessage = "The transfer was cancelled.";
+                this.ErrorMessage = CancelledMessage;
             }
 
             if (!success)
@@ -226,7 +227,7 @@ namespace DownloaderLibrary
 
             if (this.cancelled)
             {
-                throw new WebException("The transfer was cancelled.");
+                throw new WebException(CancelledMessage);
             }
         }
     }
