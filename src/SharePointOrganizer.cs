@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Collections;
 using System.Collections.Generic;
+using System.Runtime.Serialization;
 using System.Runtime.Serialization.Formatters.Binary;
 using System.ComponentModel.Design;
 using DownloaderLibrary;
@@ -172,6 +173,7 @@ namespace SharePointLibrary
                 if (fs != null && fs.Length > 0)
                 {
                     BinaryFormatter bf = new BinaryFormatter();
+                    bf.Binder = new SitesBinder();
 
                     destination = (SharePointOrganizer)bf.Deserialize(fs);
 
@@ -193,6 +195,25 @@ namespace SharePointLibrary
             finally
             {
                 fs.Dispose();
+            }
+        }
+
+        /// <summary>
+        /// Builds only what a saved site list holds: this library's types, their lists and the exceptions that a LastResult keeps
+        /// </summary>
+        private class SitesBinder : SerializationBinder
+        {
+            public override Type BindToType(string assemblyName, string typeName)
+            {
+                Type type = Type.GetType(typeName + ", " + assemblyName);
+
+                if (type == null || !(type.Assembly == typeof(SharePointOrganizer).Assembly || type == typeof(List<SharePointSite>) || type == typeof(List<SharePointResource>)
+                    || typeof(Exception).IsAssignableFrom(type) || (type.Assembly == typeof(object).Assembly && typeName.StartsWith("System.Collections.ListDictionaryInternal"))))
+                {
+                    throw new SerializationException("A site list holds no " + typeName);
+                }
+
+                return type;
             }
         }
     }

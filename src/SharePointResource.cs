@@ -159,9 +159,13 @@ namespace SharePointLibrary
 
         public void DownloadCancel()
         {
-            if (downloadState != null && downloadState.Downloader != null)
+            // read once: Download clears it on its own thread
+            DownloadState state = downloadState;
+            Downloader downloader = state != null ? state.Downloader : null;
+
+            if (downloader != null)
             {
-                downloadState.Downloader.CancelDownload();
+                downloader.CancelDownload();
             }
         }
 
@@ -211,6 +215,8 @@ namespace SharePointLibrary
                 catch (Exception e)
                 {
                     SPLogging.Log(e);
+                    R.ErrorMessage = e.Message;
+                    SendDownloadCompletedEvent(args, R);
                 }
                 finally
                 {
@@ -350,9 +356,13 @@ namespace SharePointLibrary
 
         public void UploadCancel()
         {
-            if (uploadState != null && uploadState.Downloader != null)
+            // read once: Upload clears it on its own thread
+            UploadState state = uploadState;
+            Downloader downloader = state != null ? state.Downloader : null;
+
+            if (downloader != null)
             {
-                uploadState.Downloader.CancelUpload();
+                downloader.CancelUpload();
             }
         }
 
@@ -401,6 +411,7 @@ namespace SharePointLibrary
                             {
                                 SPLogging.Log(uploadException);
                                 CommonFunctions.DeleteFileSafe(tempFileName);
+                                tempFileName = null;
                             }
 
                             if (!uploadState.Downloader.Upload(
@@ -437,6 +448,7 @@ namespace SharePointLibrary
                 {
                     SPLogging.Log(e);
                     R.ErrorMessage = e.Message;
+                    SendUploadCompletedEvent(args, R);
                 }
                 finally
                 {

@@ -1,6 +1,9 @@
 using System;
+using System.Collections;
 using System.IO;
 using System.Net;
+using System.Runtime.Serialization;
+using System.Runtime.Serialization.Formatters.Binary;
 using DownloaderLibrary;
 using Xunit;
 
@@ -111,6 +114,13 @@ namespace SharePointLibrary.Tests
                 args.DestinationFileName = stub.ServerPath("copy.txt");
                 Assert.True(args.Resource.Download(args).Result);
                 Assert.Equal("plans", File.ReadAllText(args.DestinationFileName));
+
+                // a file holding another kind of object is refused before that object is built
+                using (FileStream other = File.Create(fileName))
+                {
+                    new BinaryFormatter().Serialize(other, new ArrayList());
+                }
+                Assert.Throws<SerializationException>(delegate() { SharePointOrganizer.Deserialize(fileName, ref loaded); });
             }
         }
     }
