@@ -49,7 +49,7 @@ namespace SharePointLibrary
                     mbb = MessageBoxButtons.OK;
                 }
 
-                MessageBoxIcon mbi = MessageBoxIcon.Warning;
+                MessageBoxIcon mbi;
 
                 // A forced dialog for a successful result uses the Information icon, so the same
                 // text reads as a notice rather than a warning.
@@ -62,12 +62,9 @@ namespace SharePointLibrary
                     mbi = MessageBoxIcon.Exclamation;
                 }
 
-                DialogResult dlg = DialogResult.Cancel;
-
-                 // With an empty ErrorMessage and no Exception the dialog still opens, but with
-                 // empty text.
-                 dlg = MessageBox.Show(GetErrorMessage(), "LiveProject", mbb, mbi);
-                
+                // With an empty ErrorMessage and no Exception the dialog still opens, but with
+                // empty text.
+                DialogResult dlg = MessageBox.Show(GetErrorMessage(), "LiveProject", mbb, mbi);
 
                 // Only Retry returns true; OK, Cancel or closing the box all return false.
                 if (dlg == DialogResult.Retry)
